@@ -29,8 +29,9 @@ namespace BeltThrottle
             var s = new MonitorSetting();
             s.enabled = true;
             s.unit = MonitorParams.DecodeUnit(slotRate);
-            // The decoded rate is in hundredths: 6000 becomes 60.
-            s.rate = rate / 100f;
+            // The decoded rate is per-minute hundredths: 6000 becomes 60, or 1 a second with
+            // unit 1.
+            s.rate = rate / (s.unit == 1 ? 6000f : 100f);
             Map[key] = s;
             _dirty = true;
             GateManager.Invalidate();
