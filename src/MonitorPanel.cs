@@ -23,6 +23,10 @@ namespace BeltThrottle
         /// this position instead of adding to the last one.
         /// </summary>
         private static readonly Dictionary<int, Vector2> BasePos = new Dictionary<int, Vector2>();
+        /// <summary>
+        /// The window's size before it is grown, keyed the same way, so each open grows it once.
+        /// </summary>
+        private static readonly Dictionary<int, Vector2> BaseSize = new Dictionary<int, Vector2>();
         private static readonly Color OnColor = new Color(0.13f, 0.60f, 0.70f, 0.95f);
         private static readonly Color OffColor = new Color(0.26f, 0.30f, 0.35f, 0.95f);
         private static readonly Color TextColor = new Color(0.85f, 0.90f, 0.95f, 1f);
@@ -48,9 +52,6 @@ namespace BeltThrottle
 
             Transform host = w.monitorWindowRect;
             Transform existing = host.Find(RootName);
-            // Dropping the entry makes ExtendHeight take the window's current position as its base
-            // on this open.
-            BasePos.Remove(w.GetInstanceID());
 
             ExtendHeight(w);
             // The window already carries a panel from an earlier open. Its widgets are looked up
@@ -107,9 +108,10 @@ namespace BeltThrottle
             {
                 origPos = winRT.anchoredPosition;
                 BasePos[key] = origPos;
+                BaseSize[key] = winRT.sizeDelta;
             }
 
-            Vector2 sd = winRT.sizeDelta;
+            Vector2 sd = BaseSize[key];
             winRT.sizeDelta = new Vector2(sd.x, sd.y + ExtraHeight);
 
             float yShift = 0f;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Example;
+using UnityEngine;
 using Xunit;
 
 namespace BeltThrottle.Tests
@@ -52,11 +53,13 @@ namespace BeltThrottle.Tests
         public void OpeningTheWindowAgainReusesItsStrip()
         {
             using var s = new Started();
-            s.world.OpenWindow(1);
+            RectTransform rect = s.world.OpenWindow(1).monitorWindowRect;
             s.world.OpenWindow(2);
             s.world.ClickSwitch();
             Assert.True(ThrottleSettings.Peek(s.Planet, 4).enabled);
             Assert.Equal("开", s.world.SwitchText);
+            // Grown and shifted once, from the size and place it had before the first open.
+            Assert.Equal((56f, -28f), (rect.sizeDelta.y, rect.anchoredPosition.y));
         }
 
         [Fact]
