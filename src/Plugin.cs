@@ -92,12 +92,12 @@ namespace BeltThrottle
                     argTypes ?? Type.EmptyTypes, null);
                 if (mi == null) { Log.LogWarning($"[BeltThrottle] patch check: {label} 方法不存在！"); return; }
                 var info = Harmony.GetPatchInfo(mi);
-                int bt = info == null || info.Prefixes == null ? 0 : info.Prefixes.Count;
-                int ep = info == null || info.Postfixes == null ? 0 : info.Postfixes.Count;
-                if (bt + ep == 0)
+                int prefixes = info == null || info.Prefixes == null ? 0 : info.Prefixes.Count;
+                int postfixes = info == null || info.Postfixes == null ? 0 : info.Postfixes.Count;
+                if (prefixes + postfixes == 0)
                     Log.LogError($"[BeltThrottle] patch check: {label} 没有挂到补丁，限流不会生效！");
                 else
-                    Log.LogInfo($"[BeltThrottle] patch check: {label} prefix={bt} postfix={ep}");
+                    Log.LogInfo($"[BeltThrottle] patch check: {label} prefix={prefixes} postfix={postfixes}");
             }
             catch (Exception e)
             {
