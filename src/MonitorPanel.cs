@@ -171,9 +171,9 @@ namespace BeltThrottle
             label.name = "btText_label";
             Place((RectTransform)label.transform, 68f, 60f, 20f);
 
-            Text label2 = NewText(root.transform, font, "目标流速", 14, TextAnchor.MiddleLeft);
-            label2.name = "btText_label2";
-            Place((RectTransform)label2.transform, 138f, 64f, 20f);
+            Text rateLabel = NewText(root.transform, font, "目标流速", 14, TextAnchor.MiddleLeft);
+            rateLabel.name = "btText_label2";
+            Place((RectTransform)rateLabel.transform, 138f, 64f, 20f);
 
             if (w.cargoFlowInputField != null)
             {
