@@ -129,7 +129,7 @@ namespace BeltThrottle
         /// <summary>
         /// Each patch class keeps its own flag, so each stage logs only its first failure.
         /// </summary>
-        private static bool _err;
+        private static bool _errorLogged;
 
         private static void Postfix(BuildingParameters __instance, int __0, PlanetFactory __1)
         {
@@ -143,8 +143,8 @@ namespace BeltThrottle
 
         private static void LogOnce(string stage, Exception e)
         {
-            if (_err || Plugin.Log == null) return;
-            _err = true;
+            if (_errorLogged || Plugin.Log == null) return;
+            _errorLogged = true;
             Plugin.Log.LogWarning($"[BeltThrottle] {stage}失败（后续同类错误不再输出）: {e.Message}");
         }
     }
@@ -176,7 +176,7 @@ namespace BeltThrottle
     [HarmonyPatch(typeof(BuildingParameters), "PasteToFactoryObject")]
     internal static class Patch_BP_PasteToFactoryObject
     {
-        private static bool _err;
+        private static bool _errorLogged;
 
         private static void Postfix(BuildingParameters __instance, int __0, PlanetFactory __1, bool __result)
         {
@@ -188,8 +188,8 @@ namespace BeltThrottle
 
         private static void LogOnce(string stage, Exception e)
         {
-            if (_err || Plugin.Log == null) return;
-            _err = true;
+            if (_errorLogged || Plugin.Log == null) return;
+            _errorLogged = true;
             Plugin.Log.LogWarning($"[BeltThrottle] {stage}失败（后续同类错误不再输出）: {e.Message}");
         }
     }
@@ -198,7 +198,7 @@ namespace BeltThrottle
     [HarmonyPatch(typeof(BuildingParameters), "ApplyPrebuildParametersToEntity")]
     internal static class Patch_BP_ApplyPrebuildParametersToEntity
     {
-        private static bool _err;
+        private static bool _errorLogged;
 
         /// <summary>
         /// Harmony binds __0, __3 and __5 by position, so they must stay in step with the patched
@@ -212,8 +212,8 @@ namespace BeltThrottle
 
         private static void LogOnce(string stage, Exception e)
         {
-            if (_err || Plugin.Log == null) return;
-            _err = true;
+            if (_errorLogged || Plugin.Log == null) return;
+            _errorLogged = true;
             Plugin.Log.LogWarning($"[BeltThrottle] {stage}失败（后续同类错误不再输出）: {e.Message}");
         }
     }
