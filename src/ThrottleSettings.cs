@@ -18,7 +18,6 @@ namespace BeltThrottle
         internal static void ApplyFromBlueprint(int planetId, int entityId, int slotEnabled, int slotRate)
         {
             if (planetId < 0 || entityId <= 0) return;
-            var key = Key(planetId, entityId);
             int rate = MonitorParams.DecodeRate(slotRate);
             // A slot that is off or has no rate leaves any existing setting as it is.
             if (slotEnabled == 0 || rate <= 0)
@@ -32,7 +31,7 @@ namespace BeltThrottle
             // The decoded rate is per-minute hundredths: 6000 becomes 60, or 1 a second with
             // unit 1.
             s.rate = rate / (s.unit == 1 ? 6000f : 100f);
-            Map[key] = s;
+            Map[Key(planetId, entityId)] = s;
             _dirty = true;
             GateManager.Invalidate();
         }
